@@ -1,0 +1,97 @@
+using AOPMethodsCommon;
+using FreeSql;
+using Furion.JsonSerialization;
+using ZenlaTia.Data;
+using ZenlaTia.Master.Identity;
+using ZenlaTia.Notification.Dtos;
+using ZenlaTia.Util;
+using Newtonsoft.Json;
+using Rougamo;
+using Rougamo.Context;
+
+namespace ZenlaTia.Notification.Domain
+{
+    /// <summary>
+    /// 用户相关助手
+    /// </summary>
+    public class UserHelper
+    {
+        /// <summary>
+        /// 获取微信<see cref="UserLogin.ProviderKey"/>
+        /// </summary>
+        /// <param name="userId"></param>
+        /// <returns></returns>
+        public static async Task<string> GetOpenIdByUserId(string appName,long userId)
+        {
+            var dbfix = DbPool.GetByKey("master");
+
+           var openId=await dbfix.Select<UserLogin>().Where(o => o.UserId == userId && o.LoginProvider == appName).ToOneAsync(o => o.ProviderKey);
+
+            if (!string.IsNullOrWhiteSpace(openId))
+            {
+                return openId;
+            }
+
+            var phoneNumber = await dbfix.Select<User>().DisableGlobalFilter().Where(o => o.Id == userId).FirstAsync(o => o.PhoneNumber);
+
+            if (string.IsNullOrWhiteSpace(phoneNumber))
+            {
+                return openId;
+            }
+
+            return await dbfix.Select<UserLogin>().Where(o => o.LoginProvider == appName && o.User.IsActive && !o.User.IsDeleted && o.User.PhoneNumber == phoneNumber).ToOneAsync(o => o.ProviderKey);
+        }
+
+
+        /// <summary>
+        /// 获取钉钉webHook通知地址
+        /// <para>现改为<see cref="DingTalkUserDto"/></para>
+        /// </summary>
+        /// <param name="appName"></param>
+        /// <param name="userId"></param>
+        /// <returns></returns>
+        public static async Task<DingTalkUserDto>  GetDingTalkWebhookByUserId(string appName, long userId)
+        {
+            var dbfix = DbPool.GetByKey("master");
+
+            var providerKey = await dbfix.Select<UserLogin>().Where(o => o.UserId == userId && o.LoginProvider == appName).ToOneAsync(o => o.ProviderKey);
+            try
+            {
+                return JsonConvert.DeserializeObject<DingTalkUserDto>(providerKey);
+            }
+            catch 
+            {
+                return null;
+            }
+        }
+
+        /// <summary>
+        /// 通过OpenId获取用户登录信息
+        /// </summary>
+        /// <param name="openid"></param>
+        /// <returns></returns>
+        public static async Task<UserLogin> GetUserLoginByOpenId(string openid)
+        {
+            var dbfix = DbPool.GetByKey("master");
+
+            var userLogin = await dbfix.Select<UserLogin>().Where(o => o.ProviderKey == openid && o.LoginProvider == "Wechat").FirstAsync();
+
+            return userLogin;
+        }
+
+        /// <summary>
+        /// 通过姓名获取用户信息
+        /// </summary>
+        /// <param name="name"></param>
+        /// <param name="tenantId"></param>
+        /// <returns></returns>
+        public static async Task<User> GetUserByName(string name,long? tenantId)
+        {
+            var dbfix = DbPool.GetByKey("master");
+
+            var user = await dbfix.Select<User>().Where(o => o.Name == name&& o.TenantId==tenantId ).FirstAsync();
+
+            return user;
+        }
+    }
+}

@@ -1,7 +1,5 @@
 using Furion;
 using Furion.DependencyInjection;
-using ZenlaTia.Core;
-using ZenlaTia.Core.Util;
 using Jiguang.JPush;
 using Jiguang.JPush.Model;
 using Newtonsoft.Json;

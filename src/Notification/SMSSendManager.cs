@@ -1,6 +1,5 @@
 using ZenlaTia.Data;
 using ZenlaTia.Domain;
-using ZenlaTia.Enums;
 using ZenlaTia.Extensions;
 using ZenlaTia.Logging.MethodLogging;
 using ZenlaTia.Master.Identity;
@@ -36,9 +35,11 @@ public class SMSSendManager : DomainService<SMSSend>, ISMSSendManager
         {
             PhoneNumbers = mobile,
             SignName = signName,
+            SendService = sendService.Value,
+            TemplateName = templateName,
             TemplateCode = MySMSSetting.GetSMSTemplateItem(templateName, signName, sendService)?.Code,
             SMSCode = code,
-            TemplateParam = JsonConvert.SerializeObject(new { data = code })
+            TemplateParam = JsonConvert.SerializeObject(new { code })
         };
         SMSSendParams? res = null;
         switch (sendService)

@@ -96,6 +96,8 @@ namespace ZenlaTia.Notification
             new SMSTemplateItem(SendService.阿里云, SignNameEnum.精模云, SMSTemplateName.询价提醒, "SMS_461670253", "${name}发出了询价，类型：${type}，截止时间${time}，请及时报价"),
             new SMSTemplateItem(SendService.阿里云, SignNameEnum.精模云, SMSTemplateName.账号申请提醒, "SMS_461670254", "有新公司申请，公司：${name}，类型：${type}，名字：${user}，手机${phone}，请及时处理。"),
             new SMSTemplateItem(SendService.阿里云, SignNameEnum.模来模往, SMSTemplateName.国际验证码, "SMS_465665695", "Your login verification code is ${code}, which is valid for 5 minutes."),
+            new SMSTemplateItem(SendService.启瑞云, SignNameEnum.模来模往, SMSTemplateName.登录验证码, null, "您的登录验证码为 ${code} ，该验证码5分钟内有效，请勿泄露于他人"),
+            new SMSTemplateItem(SendService.飞鸽传书, SignNameEnum.模来模往, SMSTemplateName.登录验证码, null, "您的登录验证码为 ${code} ，该验证码5分钟内有效，请勿泄露于他人"),
         };
 
         #endregion
@@ -158,7 +160,12 @@ namespace ZenlaTia.Notification
         /// 短信的角色，一个SendService可能有多个短信角色，比如通知短信、营销短信 （使用阿里云这个属性没用）
         /// </summary>
         public string ApiType { get; set; }
-        public string AppKey { get; set; }
-        public string AppSecret { get; set; }
+        public string AppKey { get => FromSettings(_appKey); set => _appKey = value; }
+        public string AppSecret { get => FromSettings(_appSecret); set => _appSecret = value; }
+        private string _appKey, _appSecret;
+        /// <summary>
+        /// 密钥的值配置在 SMS 节下，以上面的名称为键，未配置时即为名称本身
+        /// </summary>
+        private static string FromSettings(string name) => name == null ? null : Furion.App.Configuration?["SMS:" + name] ?? name;
     }
 }

@@ -9,7 +9,7 @@ namespace ZenlaTia.Notification
 {
     public static class FeiGeSMSClient
     {
-        private static string apiurl = "https://api.4321.sh";
+        private static string apiurl => Furion.App.Configuration?["Endpoints:FeiGe"] ?? "https://api.4321.sh";
 
         public static SMSSendParams SendSMS(SMSSendParams request)
         {

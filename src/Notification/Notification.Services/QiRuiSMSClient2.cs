@@ -15,7 +15,7 @@ namespace ZenlaTia.Notification
     /// </summary>
     public static class QiRuiSMSClient
     {
-        private const string BASEURL = "http://api.qirui.com:7891/mt";
+        private static string BASEURL => Furion.App.Configuration?["Endpoints:QiRui"] ?? "http://api.qirui.com:7891/mt";
 
         public static SMSSendParams SendSMS(SMSSendParams request)
         {

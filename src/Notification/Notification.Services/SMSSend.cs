@@ -1,9 +1,7 @@
 using AOPMethodsCommon;
 using Furion.DependencyInjection;
-using Furion.FriendlyException;
 using FreeSql.DataAnnotations;
 using ZenlaTia.Domain;
-using ZenlaTia.Organizations;
 using System;
 using System.Collections.Generic;
 

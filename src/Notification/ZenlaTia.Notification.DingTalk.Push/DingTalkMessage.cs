@@ -1,6 +1,5 @@
 using Newtonsoft.Json;
 using Rougamo;
-using Rougamo.Context;
 
 namespace ZenlaTia.Notification.DingTalk.Push
 {

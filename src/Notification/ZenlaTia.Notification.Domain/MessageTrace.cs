@@ -1,7 +1,6 @@
 using AOPMethodsCommon;
 using ZenlaTia.Domain;
 using Rougamo;
-using Rougamo.Context;
 using System.Threading.Tasks;
 using ZenlaTia.Logging.MethodLogging;
 

@@ -3,7 +3,6 @@ using FreeSql.DataAnnotations;
 using ZenlaTia.Data;
 using ZenlaTia.Domain;
 using Rougamo;
-using Rougamo.Context;
 
 namespace ZenlaTia.Notification.Domain
 {

@@ -4,7 +4,6 @@ using Furion.JsonSerialization;
 using ZenlaTia.Data;
 using ZenlaTia.Util;
 using Rougamo;
-using Rougamo.Context;
 
 namespace ZenlaTia.Notification.Domain
 {

@@ -7,7 +7,6 @@ using ZenlaTia.Notification.Dtos;
 using ZenlaTia.Util;
 using Newtonsoft.Json;
 using Rougamo;
-using Rougamo.Context;
 
 namespace ZenlaTia.Notification.Domain
 {

@@ -1,4 +1,3 @@
-using ZenlaTia.Enums;
 using ZenlaTia.Extensions;
 using Newtonsoft.Json;
 using System;

@@ -15,7 +15,6 @@ using ZenlaTia.Data;
 using ZenlaTia.Notification.DingTalk.Push;
 using ZenlaTia.Notification.DingTalk.Push.Model;
 using ZenlaTia.Notification.Dtos;
-using Microsoft.AspNetCore.Authorization;
 using Newtonsoft.Json;
 using System.Collections.Generic;
 using System.ComponentModel.Design;
@@ -27,6 +26,9 @@ namespace ZenlaTia.Notification.Domain
 {
     public class DingTalkManager :  ITransient, IPrivateDependency
     {
+        private static string OapiUrl => App.Configuration?["Endpoints:DingTalkOapi"] ?? "https://oapi.dingtalk.com";
+        private static string ApiEndpoint => App.Configuration?["Endpoints:DingTalkApi"] ?? "api.dingtalk.com";
+
         public virtual async Task<HttpResponse> SendMessage(Message message, DingTalkUserDto? dingTalkUserDto, List<DingTalkRequest.ActionCardDomain>? actionCards)
         {
             try
@@ -242,7 +244,7 @@ namespace ZenlaTia.Notification.Domain
                 {
                     foreach (var actionCard in actionCards)
                     {
-                        DefaultDingTalkClient client = new DefaultDingTalkClient("https://oapi.dingtalk.com/topapi/message/corpconversation/asyncsend_v2");
+                        DefaultDingTalkClient client = new DefaultDingTalkClient(OapiUrl + "/topapi/message/corpconversation/asyncsend_v2");
                         DingTalkRequest.MsgDomain msg = new DingTalkRequest.MsgDomain();
                         msg.Msgtype = "action_card";
                         msg.ActionCard = actionCard;
@@ -314,7 +316,7 @@ namespace ZenlaTia.Notification.Domain
         {
             try
             {
-                DefaultDingTalkClient client = new DefaultDingTalkClient("https://oapi.dingtalk.com/topapi/v2/user/getbymobile");
+                DefaultDingTalkClient client = new DefaultDingTalkClient(OapiUrl + "/topapi/v2/user/getbymobile");
                 OapiV2UserGetbymobileRequest req = new OapiV2UserGetbymobileRequest();
                 req.Mobile = phoneNumber;
                 OapiV2UserGetbymobileResponse rsp = client.Execute(req, accessToken);
@@ -340,7 +342,8 @@ namespace ZenlaTia.Notification.Domain
                 var config = new Config
                 {
                     Protocol = "https",
-                    RegionId = "central"
+                    RegionId = "central",
+                    Endpoint = ApiEndpoint
                 };
                 var client = new AlibabaCloud.SDK.Dingtalkcontact_1_0.Client(config);
                 var searchUserHeaders = new SearchUserHeaders()
@@ -370,6 +373,7 @@ namespace ZenlaTia.Notification.Domain
             Config config = new Config();
             config.Protocol = "https";
             config.RegionId = "central";
+            config.Endpoint = ApiEndpoint;
             return new AlibabaCloud.SDK.Dingtalkoauth2_1_0.Client(config);
         }
 
@@ -378,6 +382,7 @@ namespace ZenlaTia.Notification.Domain
             AlibabaCloud.OpenApiClient.Models.Config config = new AlibabaCloud.OpenApiClient.Models.Config();
             config.Protocol = "https";
             config.RegionId = "central";
+            config.Endpoint = ApiEndpoint;
             return new AlibabaCloud.SDK.Dingtalkrobot_1_0.Client(config);
         }
 

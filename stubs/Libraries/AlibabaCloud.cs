@@ -82,7 +82,6 @@ namespace AlibabaCloud.SDK.Dingtalkoauth2_1_0.Models
     public class GetAccessTokenResponseBody
     {
         public string AccessToken { get; set; }
-        public long? ExpireIn { get; set; }
     }
 }
 
@@ -119,8 +118,6 @@ namespace AlibabaCloud.SDK.Dingtalkcontact_1_0.Models
 
     public class SearchUserResponseBody
     {
-        public bool? HasMore { get; set; }
-        public long? TotalCount { get; set; }
         public List<string> List { get; set; }
     }
 }
@@ -158,8 +155,6 @@ namespace AlibabaCloud.SDK.Dingtalkrobot_1_0.Models
 
     public class BatchSendOTOResponseBody
     {
-        public string ProcessQueryKey { get; set; }
-        public List<string> InvalidStaffIdList { get; set; }
     }
 }
 

@@ -17,12 +17,6 @@ namespace DingTalk.Api
 
         [JsonProperty("errmsg")]
         public string ErrMsg { get; set; }
-
-        [JsonIgnore]
-        public string Body { get; set; }
-
-        [JsonIgnore]
-        public bool IsError => ErrCode != 0;
     }
 
     public class DefaultDingTalkClient(string serverUrl)
@@ -34,9 +28,7 @@ namespace DingTalk.Api
             var url = serverUrl + (serverUrl.Contains('?') ? "&" : "?") + "access_token=" + Uri.EscapeDataString(session ?? "");
             using var response = Http.PostAsync(url, new FormUrlEncodedContent(request.GetParameters())).GetAwaiter().GetResult();
             var body = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
-            var result = JsonConvert.DeserializeObject<T>(body);
-            result.Body = body;
-            return result;
+            return JsonConvert.DeserializeObject<T>(body);
         }
     }
 }
@@ -111,7 +103,5 @@ namespace DingTalk.Api.Response
 
     public class OapiMessageCorpconversationAsyncsendV2Response : DingTalkResponse
     {
-        [JsonProperty("task_id")]
-        public long TaskId { get; set; }
     }
 }

@@ -20,9 +20,10 @@ public class DingTalkManagerTests
     private static string Webhook => TestHost.Url + "/robot/send?access_token=standin-robot-token";
 
     /// <summary>Adds a member to the stand-in's directory as an admin would, and a master user with that phone.</summary>
-    private async Task<(DingTalkUserDto Dto, string DingUserId, string Name)> Member()
+    private async Task<(DingTalkUserDto Dto, string DingUserId, string Name)> Member(string name = null)
     {
-        var (dingUserId, name, mobile) = ("ding" + Guid.NewGuid().ToString("N")[..10], "员工" + Guid.NewGuid().ToString("N")[..6], TestHost.NewMobile());
+        var (dingUserId, mobile) = ("ding" + Guid.NewGuid().ToString("N")[..10], TestHost.NewMobile());
+        name ??= "员工" + Guid.NewGuid().ToString("N")[..6];
         var token = _manager.GetApplicationAccessToken("app", "secret");
         using var http = new HttpClient();
         await http.PostAsync($"{TestHost.Url}/topapi/v2/user/create?access_token={token}", new FormUrlEncodedContent(new Dictionary<string, string> { ["userid"] = dingUserId, ["name"] = name, ["mobile"] = mobile }));
@@ -80,6 +81,11 @@ public class DingTalkManagerTests
         Assert.Equal(HttpStatusCode.OK, (await _manager.SendMessage(message, dto, null)).StatusCode);
         Assert.Single(TestHost.Outbox(dingUserId));
         Assert.Equal(dto.PhoneNumber + "未找到钉钉id", (await _manager.SendMessage(Remind(), dto, null)).Content);
+
+        var (namesake, _, _) = await Member(name);
+        namesake.PhoneNumber = TestHost.NewMobile();
+        Assert.Equal(namesake.PhoneNumber + "未找到钉钉id", (await _manager.SendMessage(message, namesake, null)).Content);
+        Assert.Single(TestHost.Outbox(dingUserId));
     }
 
     [Fact]

@@ -28,6 +28,14 @@ public class SMSSendManagerTests
     }
 
     [Fact]
+    public async Task SendCode_takes_the_template_of_its_own_signature()
+    {
+        var mobile = TestHost.NewMobile();
+        await _manager.SendCode(mobile, SignNameEnum.精模云, SendService.阿里云);
+        Assert.Equal("精模云|SMS_461825028", Assert.Single(TestHost.Outbox(mobile)).Extra);
+    }
+
+    [Fact]
     public async Task Marketing_content_is_signed_suffixed_and_its_fee_saved()
     {
         var mobile = TestHost.NewMobile();
@@ -37,6 +45,15 @@ public class SMSSendManagerTests
         var saved = await Saved(sent.Id);
         Assert.Equal((2, true, "Sms"), (saved.FeeCount, saved.IsMarketing, saved.TypeName));
         Assert.Null(saved.TenantId);
+    }
+
+    [Fact]
+    public async Task FeiGe_keeps_form_characters_of_the_content()
+    {
+        var mobile = TestHost.NewMobile();
+        await _manager.SendSMS(new SMSSendParams { SendService = SendService.飞鸽传书, SignName = SignNameEnum.模来模往, PhoneNumbers = mobile, Content = "A&B=1+1 100%" });
+        await _manager.SendSMS(new SMSSendParams { SendService = SendService.飞鸽传书, SignName = SignNameEnum.模来模往, PhoneNumbers = mobile, Content = "A&B=1+1 100%", TemplateCode = "1001" });
+        Assert.Equal(new[] { ("/sms/send", "A&B=1+1 100%"), ("/sms/template", "A&B=1+1 100%") }, TestHost.Outbox(mobile).Select(o => (o.Path, o.Text)));
     }
 
     [Fact]
@@ -74,12 +91,12 @@ public class SMSSendManagerTests
     public void FeiGe_channels_reach_their_own_paths()
     {
         var mobile = TestHost.NewMobile();
-        var sms = new SMSSendParams { SignName = SignNameEnum.模来模往, PhoneNumbers = mobile, Content = "设备到期", SMSCode = "6543" };
+        var sms = new SMSSendParams { SignName = SignNameEnum.模来模往, PhoneNumbers = mobile, Content = "设备A&B到期 100%", SMSCode = "6543" };
         Assert.Contains("\"code\":0", FeiGeSMSClient.SendGXSms(sms));
         Assert.Contains("\"code\":0", FeiGeSMSClient.SendInterSms(sms));
         Assert.Contains("\"code\":0", FeiGeSMSClient.SendVoiceSms(sms));
         Assert.Contains("\"code\":0", FeiGeSMSClient.SendVoiceTpSms(sms));
         Assert.Equal(new[] { "/sms/variable", "/SmsService/Inter", "/SmsService/Voice", "/voiceotp/send" }, TestHost.Outbox(mobile).Select(o => o.Path));
-        Assert.Equal("6543", TestHost.Outbox(mobile)[3].Text);
+        Assert.Equal(new[] { "设备A&B到期 100%", "设备A&B到期 100%", "设备A&B到期 100%", "6543" }, TestHost.Outbox(mobile).Select(o => o.Text));
     }
 }

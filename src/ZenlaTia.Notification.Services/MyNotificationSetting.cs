@@ -49,7 +49,8 @@ namespace ZenlaTia.Notification
         /// <returns></returns>
         public static SMSTemplateItem GetSMSTemplateItem(SMSTemplateName name, SignNameEnum signName, SendService? sendService = SendService.启瑞云)
         {
-            var template = Templates.FirstOrDefault(o => o.Name == name && o.SendService == sendService);
+            // 本签名的模板优先，本签名没有时用该平台的同名模板
+            var template = Templates.Where(o => o.Name == name && o.SendService == sendService).OrderBy(o => o.SignName != signName).FirstOrDefault();
             return template;
         }
         /// <summary>

@@ -50,7 +50,7 @@ namespace ZenlaTia.Notification
         public static string SendSms(SMSSendParams paramInfo)
         {
             SMSOption smsOption = MySMSSetting.GetSMSOption(SendService.飞鸽传书, null, paramInfo.IsMarketing ? "营销短信" : "通知短信");
-            string parameter = $"apikey={smsOption.AppKey}&secret={smsOption.AppSecret}&Content={paramInfo.Message.Replace($"【{paramInfo.SignName}】", "")}&Mobile={paramInfo.PhoneNumbers}&sign_id={MySMSSetting.GetSignId_FeiGe(paramInfo.SignName)}";
+            string parameter = $"apikey={smsOption.AppKey}&secret={smsOption.AppSecret}&Content={HttpUtility.UrlEncode(paramInfo.Message.Replace($"【{paramInfo.SignName}】", ""))}&Mobile={paramInfo.PhoneNumbers}&sign_id={MySMSSetting.GetSignId_FeiGe(paramInfo.SignName)}";
             if (paramInfo.SendTime.HasValue)
             {
                 parameter = $"{parameter}&send_time={Convert.ToInt64(ToUnixStamp(paramInfo.SendTime.Value))}";
@@ -72,7 +72,7 @@ namespace ZenlaTia.Notification
         public static string SendTemplateSms(SMSSendParams paramInfo)
         {
             SMSOption smsOption = MySMSSetting.GetSMSOption(SendService.飞鸽传书, null, paramInfo.IsMarketing ? "营销短信" : "通知短信");
-            string parameter = $"apikey={smsOption.AppKey}&secret={smsOption.AppSecret}&Mobile={paramInfo.PhoneNumbers}&sign_id={MySMSSetting.GetSignId_FeiGe(paramInfo.SignName)}&template_id={paramInfo.TemplateCode}&Content={paramInfo.Message.Replace($"【{paramInfo.SignName}】", "")}";
+            string parameter = $"apikey={smsOption.AppKey}&secret={smsOption.AppSecret}&Mobile={paramInfo.PhoneNumbers}&sign_id={MySMSSetting.GetSignId_FeiGe(paramInfo.SignName)}&template_id={paramInfo.TemplateCode}&Content={HttpUtility.UrlEncode(paramInfo.Message.Replace($"【{paramInfo.SignName}】", ""))}";
             if (paramInfo.SendTime.HasValue)
             {
                 parameter = $"{parameter}&send_time={Convert.ToInt64(ToUnixStamp(paramInfo.SendTime.Value))}";
@@ -84,7 +84,7 @@ namespace ZenlaTia.Notification
         public static string SendGXSms(SMSSendParams paramInfo)
         {
             SMSOption smsOption = MySMSSetting.GetSMSOption(SendService.飞鸽传书, null, paramInfo.IsMarketing ? "营销短信" : "通知短信");
-            string parameter = $"apikey={smsOption.AppKey}&secret={smsOption.AppSecret}&Content={paramInfo.Message.Replace($"【{paramInfo.SignName}】", "")}&Mobile={paramInfo.PhoneNumbers}&sign_id={MySMSSetting.GetSignId_FeiGe(paramInfo.SignName)}";
+            string parameter = $"apikey={smsOption.AppKey}&secret={smsOption.AppSecret}&Content={HttpUtility.UrlEncode(paramInfo.Message.Replace($"【{paramInfo.SignName}】", ""))}&Mobile={paramInfo.PhoneNumbers}&sign_id={MySMSSetting.GetSignId_FeiGe(paramInfo.SignName)}";
             if (paramInfo.SendTime.HasValue)
             {
                 parameter = $"{parameter}&send_time={Convert.ToInt64(ToUnixStamp(paramInfo.SendTime.Value))}";
@@ -98,14 +98,14 @@ namespace ZenlaTia.Notification
         {
             SMSOption smsOption = MySMSSetting.GetSMSOption(SendService.飞鸽传书, null, "国际短信");
 
-            string parameter = $"apikey={smsOption.AppKey}&secret={smsOption.AppSecret}&Content={paramInfo.Message.Replace($"【{paramInfo.SignName}】", "")}&Mobile={paramInfo.PhoneNumbers}&sign_id={MySMSSetting.GetSignId_FeiGe(paramInfo.SignName)}&template_id={paramInfo.TemplateCode}";
+            string parameter = $"apikey={smsOption.AppKey}&secret={smsOption.AppSecret}&Content={HttpUtility.UrlEncode(paramInfo.Message.Replace($"【{paramInfo.SignName}】", ""))}&Mobile={paramInfo.PhoneNumbers}&sign_id={MySMSSetting.GetSignId_FeiGe(paramInfo.SignName)}&template_id={paramInfo.TemplateCode}";
             return PushToWeb(apiurl + "/SmsService/Inter", parameter, Encoding.UTF8);
         }
 
         public static string SendVoiceSms(SMSSendParams paramInfo)
         {
             SMSOption smsOption = MySMSSetting.GetSMSOption(SendService.飞鸽传书, null, "语音通知");
-            string parameter = $"apikey={smsOption.AppKey}&secret={smsOption.AppSecret}&Content={paramInfo.Message.Replace($"【{paramInfo.SignName}】", "")}&Mobile={paramInfo.PhoneNumbers}&sign_id={MySMSSetting.GetSignId_FeiGe(paramInfo.SignName)}";
+            string parameter = $"apikey={smsOption.AppKey}&secret={smsOption.AppSecret}&Content={HttpUtility.UrlEncode(paramInfo.Message.Replace($"【{paramInfo.SignName}】", ""))}&Mobile={paramInfo.PhoneNumbers}&sign_id={MySMSSetting.GetSignId_FeiGe(paramInfo.SignName)}";
             return PushToWeb(apiurl + "/SmsService/Voice", parameter, Encoding.UTF8);
         }
 

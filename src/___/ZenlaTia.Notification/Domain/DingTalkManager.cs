@@ -359,7 +359,7 @@ namespace ZenlaTia.Notification.Domain
                 };
                 return
                     client.SearchUserWithOptions(searchUserRequest, searchUserHeaders, new RuntimeOptions())
-                    ?.Body?.List?.FirstOrDefault(o => !string.IsNullOrWhiteSpace(o));
+                    ?.Body?.List?.Where(o => !string.IsNullOrWhiteSpace(o)).ToList() is { Count: 1 } userIds ? userIds[0] : null;//同名多人时无法确定是谁
             }
             catch (Exception ext)
             {

@@ -131,10 +131,10 @@ namespace ZenlaTia.Notification
                 newStream.Close();
                 System.Net.HttpWebResponse response = (System.Net.HttpWebResponse)webReq.GetResponse();
                 System.IO.StreamReader sr = new System.IO.StreamReader(response.GetResponseStream(), encode);
-                var repson = sr.ReadToEnd();
+                var result = sr.ReadToEnd();
                 sr.Close();
                 response.Close();
-                return repson;
+                return result;
             }
             catch (Exception)
             {
@@ -218,7 +218,7 @@ namespace ZenlaTia.Notification
             public string Mobile { get; set; }
         }
 
-        public class SMSReceiveState1
+        public class SMSReceiveState
         {
             public string Code { get; set; }
             public string CodeType { get; set; }

@@ -100,13 +100,13 @@ namespace ZenlaTia.Notification
             public string Di { get; set; }
         }
         #endregion
-        public class QiRuiReturn1
+        public class QiRuiReturnBase
         {
             public bool Success { get; set; }
             public string Id { get; set; }
         }
 
-        public class QiRuiReturn : QiRuiReturn1
+        public class QiRuiReturn : QiRuiReturnBase
         {
             public QiRuiReturnREnum R { get; set; }
         }

@@ -145,9 +145,9 @@ namespace ZenlaTia.Notification.Domain
                     return new HttpResponse(System.Net.HttpStatusCode.BadRequest, null, "未找到自定义关键词");
                 }
                 var timestamp = ((DateTime.Now.Ticks - TimeZone.CurrentTimeZone.ToLocalTime(new DateTime(1970, 1, 1)).Ticks) / 10000).ToString();
-                string createScretString = EncryptWithSHA256(timestamp + '\n' + dingTalkMessage.Key, dingTalkMessage.Key);
-                Uri end = new Uri($"{dingTalkMessage.Webhook}&timestamp={timestamp}&sign={createScretString}");
-                string gg = JsonConvert.SerializeObject(new
+                string sign = EncryptWithSHA256(timestamp + '\n' + dingTalkMessage.Key, dingTalkMessage.Key);
+                Uri uri = new Uri($"{dingTalkMessage.Webhook}&timestamp={timestamp}&sign={sign}");
+                string body = JsonConvert.SerializeObject(new
                 {
                     msgtype = "text",
                     keyword = dingTalkMessage.Key,
@@ -163,8 +163,8 @@ namespace ZenlaTia.Notification.Domain
                 });
                 using (HttpClient client = new HttpClient())
                 {
-                    StringContent content = new StringContent(gg, System.Text.Encoding.UTF8, "application/json");
-                    HttpResponseMessage response = await client.PostAsync(end, content);
+                    StringContent content = new StringContent(body, System.Text.Encoding.UTF8, "application/json");
+                    HttpResponseMessage response = await client.PostAsync(uri, content);
                     if (!response.IsSuccessStatusCode)
                     {
                         return new HttpResponse(response.StatusCode, null, $" {response.StatusCode}");
@@ -361,9 +361,9 @@ namespace ZenlaTia.Notification.Domain
                     client.SearchUserWithOptions(searchUserRequest, searchUserHeaders, new RuntimeOptions())
                     ?.Body?.List?.Where(o => !string.IsNullOrWhiteSpace(o)).ToList() is { Count: 1 } userIds ? userIds[0] : null;//同名多人时无法确定是谁
             }
-            catch (Exception ext)
+            catch (Exception ex)
             {
-                Log.Error("钉钉get失败" + ext.Message, ext);
+                Log.Error("钉钉get失败" + ex.Message, ex);
             }
             return null;
         }

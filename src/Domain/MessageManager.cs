@@ -95,14 +95,14 @@ namespace ZenlaTia.Notification.Domain
                 {
                     message.Content_Wechat = message.Content_Wechat?.Substring(0, 240);
                 }
-                var row = IocManager.Resolve<IBaseRepository<Message, long>>();
+                var repository = IocManager.Resolve<IBaseRepository<Message, long>>();
                 if (message.Id == 0)
                 {
-                    await row.InsertAsync(message);
+                    await repository.InsertAsync(message);
                 }
                 else if (!isReSend)
                 {
-                    await row.UpdateAsync(message);
+                    await repository.UpdateAsync(message);
                 }
 
                 //需要处理
@@ -113,7 +113,7 @@ namespace ZenlaTia.Notification.Domain
                         //立即发送
                         //在消息量过大时会有影响
                         message.ScheduleTime = DateTime.Now;
-                        await row.UpdateAsync(message);
+                        await repository.UpdateAsync(message);
                         //广播
                         await SaveToTenantAsync(message);
                     }

@@ -22,23 +22,23 @@ namespace ZenlaTia.Notification.Domain
         /// <returns></returns>
         public static async Task<string> GetOpenIdByUserId(string appName,long userId)
         {
-            var dbfix = DbPool.GetByKey("master");
+            var masterDb = DbPool.GetByKey("master");
 
-           var openId=await dbfix.Select<UserLogin>().Where(o => o.UserId == userId && o.LoginProvider == appName).ToOneAsync(o => o.ProviderKey);
+           var openId=await masterDb.Select<UserLogin>().Where(o => o.UserId == userId && o.LoginProvider == appName).ToOneAsync(o => o.ProviderKey);
 
             if (!string.IsNullOrWhiteSpace(openId))
             {
                 return openId;
             }
 
-            var phoneNumber = await dbfix.Select<User>().DisableGlobalFilter().Where(o => o.Id == userId).FirstAsync(o => o.PhoneNumber);
+            var phoneNumber = await masterDb.Select<User>().DisableGlobalFilter().Where(o => o.Id == userId).FirstAsync(o => o.PhoneNumber);
 
             if (string.IsNullOrWhiteSpace(phoneNumber))
             {
                 return openId;
             }
 
-            return await dbfix.Select<UserLogin>().Where(o => o.LoginProvider == appName && o.User.IsActive && !o.User.IsDeleted && o.User.PhoneNumber == phoneNumber).ToOneAsync(o => o.ProviderKey);
+            return await masterDb.Select<UserLogin>().Where(o => o.LoginProvider == appName && o.User.IsActive && !o.User.IsDeleted && o.User.PhoneNumber == phoneNumber).ToOneAsync(o => o.ProviderKey);
         }
 
 
@@ -51,9 +51,9 @@ namespace ZenlaTia.Notification.Domain
         /// <returns></returns>
         public static async Task<DingTalkUserDto>  GetDingTalkWebhookByUserId(string appName, long userId)
         {
-            var dbfix = DbPool.GetByKey("master");
+            var masterDb = DbPool.GetByKey("master");
 
-            var providerKey = await dbfix.Select<UserLogin>().Where(o => o.UserId == userId && o.LoginProvider == appName).ToOneAsync(o => o.ProviderKey);
+            var providerKey = await masterDb.Select<UserLogin>().Where(o => o.UserId == userId && o.LoginProvider == appName).ToOneAsync(o => o.ProviderKey);
             try
             {
                 return JsonConvert.DeserializeObject<DingTalkUserDto>(providerKey);
@@ -71,9 +71,9 @@ namespace ZenlaTia.Notification.Domain
         /// <returns></returns>
         public static async Task<UserLogin> GetUserLoginByOpenId(string openid)
         {
-            var dbfix = DbPool.GetByKey("master");
+            var masterDb = DbPool.GetByKey("master");
 
-            var userLogin = await dbfix.Select<UserLogin>().Where(o => o.ProviderKey == openid && o.LoginProvider == "Wechat").FirstAsync();
+            var userLogin = await masterDb.Select<UserLogin>().Where(o => o.ProviderKey == openid && o.LoginProvider == "Wechat").FirstAsync();
 
             return userLogin;
         }
@@ -86,9 +86,9 @@ namespace ZenlaTia.Notification.Domain
         /// <returns></returns>
         public static async Task<User> GetUserByName(string name,long? tenantId)
         {
-            var dbfix = DbPool.GetByKey("master");
+            var masterDb = DbPool.GetByKey("master");
 
-            var user = await dbfix.Select<User>().Where(o => o.Name == name&& o.TenantId==tenantId ).FirstAsync();
+            var user = await masterDb.Select<User>().Where(o => o.Name == name&& o.TenantId==tenantId ).FirstAsync();
 
             return user;
         }

@@ -53,7 +53,7 @@ namespace ZenlaTia.Notification
             string parameter = $"apikey={smsOption.AppKey}&secret={smsOption.AppSecret}&Content={HttpUtility.UrlEncode(paramInfo.Message.Replace($"【{paramInfo.SignName}】", ""))}&Mobile={paramInfo.PhoneNumbers}&sign_id={MySMSSetting.GetSignId_FeiGe(paramInfo.SignName)}";
             if (paramInfo.SendTime.HasValue)
             {
-                parameter = $"{parameter}&send_time={Convert.ToInt64(ToUnixStamp(paramInfo.SendTime.Value))}";
+                parameter = $"{parameter}&send_time={ToUnixStamp(paramInfo.SendTime.Value)}";
             }
 
             string url = apiurl + "/sms/send";
@@ -75,7 +75,7 @@ namespace ZenlaTia.Notification
             string parameter = $"apikey={smsOption.AppKey}&secret={smsOption.AppSecret}&Mobile={paramInfo.PhoneNumbers}&sign_id={MySMSSetting.GetSignId_FeiGe(paramInfo.SignName)}&template_id={paramInfo.TemplateCode}&Content={HttpUtility.UrlEncode(paramInfo.Message.Replace($"【{paramInfo.SignName}】", ""))}";
             if (paramInfo.SendTime.HasValue)
             {
-                parameter = $"{parameter}&send_time={Convert.ToInt64(ToUnixStamp(paramInfo.SendTime.Value))}";
+                parameter = $"{parameter}&send_time={ToUnixStamp(paramInfo.SendTime.Value)}";
             }
             var url = apiurl + "/sms/template";
             return PushToWeb(url, parameter, Encoding.UTF8);
@@ -87,7 +87,7 @@ namespace ZenlaTia.Notification
             string parameter = $"apikey={smsOption.AppKey}&secret={smsOption.AppSecret}&Content={HttpUtility.UrlEncode(paramInfo.Message.Replace($"【{paramInfo.SignName}】", ""))}&Mobile={paramInfo.PhoneNumbers}&sign_id={MySMSSetting.GetSignId_FeiGe(paramInfo.SignName)}";
             if (paramInfo.SendTime.HasValue)
             {
-                parameter = $"{parameter}&send_time={Convert.ToInt64(ToUnixStamp(paramInfo.SendTime.Value))}";
+                parameter = $"{parameter}&send_time={ToUnixStamp(paramInfo.SendTime.Value)}";
             }
             string url = apiurl + "/sms/variable";
 

@@ -50,8 +50,7 @@ namespace ZenlaTia.Notification
         public static SMSTemplateItem GetSMSTemplateItem(SMSTemplateName name, SignNameEnum signName, SendService? sendService = SendService.启瑞云)
         {
             // 本签名的模板优先，本签名没有时用该平台的同名模板
-            var template = Templates.Where(o => o.Name == name && o.SendService == sendService).OrderBy(o => o.SignName != signName).FirstOrDefault();
-            return template;
+            return Templates.Where(o => o.Name == name && o.SendService == sendService).OrderBy(o => o.SignName != signName).FirstOrDefault();
         }
         /// <summary>
         /// 获取模板
@@ -62,8 +61,7 @@ namespace ZenlaTia.Notification
         /// <returns></returns>
         public static SMSTemplateItem GetSMSTemplateItemByCode(string code, SignNameEnum signName, SendService? sendService = SendService.启瑞云)
         {
-            var template = Templates.FirstOrDefault(o => o.Code == code && o.SendService == sendService);
-            return template;
+            return Templates.FirstOrDefault(o => o.Code == code && o.SendService == sendService);
         }
 
         #region 短信配置

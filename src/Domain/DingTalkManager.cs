@@ -59,8 +59,7 @@ namespace ZenlaTia.Notification.Domain
                         Title = message.Title,
                         Content = message.Content,
                     };
-                    var aa = await SendMessage(dingTalkMessage);
-                    return aa;
+                    return await SendMessage(dingTalkMessage);
                 }
                 else
                 {
@@ -144,7 +143,7 @@ namespace ZenlaTia.Notification.Domain
                 {
                     return new HttpResponse(System.Net.HttpStatusCode.BadRequest, null, "未找到自定义关键词");
                 }
-                var timestamp = ((DateTime.Now.Ticks - TimeZone.CurrentTimeZone.ToLocalTime(new DateTime(1970, 1, 1)).Ticks) / 10000).ToString();
+                var timestamp = ((DateTime.Now.Ticks - TimeZone.CurrentTimeZone.ToLocalTime(new DateTime(1970, 1, 1)).Ticks) / TimeSpan.TicksPerMillisecond).ToString();
                 string sign = EncryptWithSHA256(timestamp + '\n' + dingTalkMessage.Key, dingTalkMessage.Key);
                 Uri uri = new Uri($"{dingTalkMessage.Webhook}&timestamp={timestamp}&sign={sign}");
                 string body = JsonConvert.SerializeObject(new
@@ -208,9 +207,7 @@ namespace ZenlaTia.Notification.Domain
             {
                 url = "https://www.portal.example";
             }
-            var openUrl = "";
-
-            openUrl = $"{url}/dist/index.html#/remindMessage?ddTenantId={(message.FromTenantId ?? message.ToTenantId ?? message.TenantId)}&data={message.Id}";
+            var openUrl = $"{url}/dist/index.html#/remindMessage?ddTenantId={(message.FromTenantId ?? message.ToTenantId ?? message.TenantId)}&data={message.Id}";
             var batchSendOTORequest = new AlibabaCloud.SDK.Dingtalkrobot_1_0.Models.BatchSendOTORequest
             {
                 MsgParam = JsonConvert.SerializeObject(new { content = $"{contentData} \r\n " + $"{remind}" }),
@@ -226,7 +223,7 @@ namespace ZenlaTia.Notification.Domain
             }
             try
             {
-                var result = await client.BatchSendOTOWithOptionsAsync(batchSendOTORequest, batchSendOTOHeaders, new RuntimeOptions());
+                await client.BatchSendOTOWithOptionsAsync(batchSendOTORequest, batchSendOTOHeaders, new RuntimeOptions());
                 return new HttpResponse(System.Net.HttpStatusCode.OK, null, "Message send successfully");
             }
             catch (Exception ex)

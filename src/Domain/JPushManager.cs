@@ -39,9 +39,6 @@ namespace ZenlaTia.Notification.Domain
                     return new HttpResponse(System.Net.HttpStatusCode.BadRequest, null!, "未找到接收设备");
                 }
 
-
-                var jPushClient = JPushClient;
-
                 var payload = new PushPayload
                 {
                     Platform = new List<string>
@@ -109,7 +106,7 @@ namespace ZenlaTia.Notification.Domain
                         }
                     }
                 };
-                return jPushClient.SendPush(payload) ?? new HttpResponse(System.Net.HttpStatusCode.BadRequest, null!, "发送失败");
+                return JPushClient.SendPush(payload) ?? new HttpResponse(System.Net.HttpStatusCode.BadRequest, null!, "发送失败");
             }
             catch
             {
@@ -126,8 +123,7 @@ namespace ZenlaTia.Notification.Domain
         {
             var response = await JPushClient.Device.GetDevicesByAliasAsync(alias);
             var o = JsonConvert.DeserializeObject<JObject>(response.Content);
-            var array = o["registration_ids"].ToObject<string[]>();
-            return array;
+            return o["registration_ids"].ToObject<string[]>();
         }
     }
 }

@@ -9,7 +9,6 @@ using ZenlaTia.Extensions;
 using ZenlaTia.Logging.MethodLogging;
 using Furion;
 using System.Dynamic;
-using ZenlaTia.Job;
 using ZenlaTia.Domain;
 using Furion.DependencyInjection;
 using Newtonsoft.Json.Linq;
@@ -26,26 +25,20 @@ namespace ZenlaTia.Notification.Domain
         public IBaseRepository<Message, long> PerTenantRepository(long? tenantId = null)
         {
             var res = IocManager.Resolve<IBaseRepository<Message, long>>();
-            res.AsTable((oldname) =>
-            {
-                var aaa = $"{oldname}_{tenantId ?? CurrentSession?.TenantId ?? 0}";
-                return aaa;
-            });
+            res.AsTable((oldname) => $"{oldname}_{tenantId ?? CurrentSession?.TenantId ?? 0}");
             return res;
         }
 
         [LoggingMoAttribute]
         public async Task<Message> GetMessageAsync(long messageId, long tenantId)
         {
-            var data = await PerTenantRepository(tenantId).Select.DisableGlobalFilter().Where(o => o.Id == messageId).FirstAsync();
-            return data;
+            return await PerTenantRepository(tenantId).Select.DisableGlobalFilter().Where(o => o.Id == messageId).FirstAsync();
         }
 
         [LoggingMoAttribute]
         public async Task<Message> GetScheduledMessageAsync(long messageId)
         {
-            var messageInQueue = await Select.DisableGlobalFilter().Where(o => o.Id == messageId).FirstAsync();
-            return messageInQueue;
+            return await Select.DisableGlobalFilter().Where(o => o.Id == messageId).FirstAsync();
         }
 
 
@@ -54,8 +47,7 @@ namespace ZenlaTia.Notification.Domain
         {
             try
             {
-                var exist = await CacheManager.ExistsAsync(key);
-                return exist;
+                return await CacheManager.ExistsAsync(key);
             }
             catch
             {
@@ -79,7 +71,6 @@ namespace ZenlaTia.Notification.Domain
 
             try
             {
-                var jobOption = Furion.App.GetOptions<ZenlaTia.Job.JobOptions>();
                 //新的消息默认需要处理
                 message.Success = null;
                 message.ScheduleTime = null;
@@ -173,7 +164,7 @@ namespace ZenlaTia.Notification.Domain
         [LoggingMoAttribute]
         public async Task SetSendResultAsync(Message message, MessageSendResult sendResult)
         {
-            await (IocManager.Resolve<IMessageTraceManager>()).Trace(message.Id, $"发送结果:{sendResult.Success}（{message.Type}—{message.ToName}—{message.TenantId}—{message.FromTenantId}）");
+            await IocManager.Resolve<IMessageTraceManager>().Trace(message.Id, $"发送结果:{sendResult.Success}（{message.Type}—{message.ToName}—{message.TenantId}—{message.FromTenantId}）");
 
             //使用修改之前的消息
             await IocManager.Resolve<IBaseRepository<Message, long>>().DeleteAsync(message);

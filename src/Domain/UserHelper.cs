@@ -73,9 +73,7 @@ namespace ZenlaTia.Notification.Domain
         {
             var masterDb = DbPool.GetByKey("master");
 
-            var userLogin = await masterDb.Select<UserLogin>().Where(o => o.ProviderKey == openid && o.LoginProvider == "Wechat").FirstAsync();
-
-            return userLogin;
+            return await masterDb.Select<UserLogin>().Where(o => o.ProviderKey == openid && o.LoginProvider == "Wechat").FirstAsync();
         }
 
         /// <summary>
@@ -88,9 +86,7 @@ namespace ZenlaTia.Notification.Domain
         {
             var masterDb = DbPool.GetByKey("master");
 
-            var user = await masterDb.Select<User>().Where(o => o.Name == name&& o.TenantId==tenantId ).FirstAsync();
-
-            return user;
+            return await masterDb.Select<User>().Where(o => o.Name == name&& o.TenantId==tenantId ).FirstAsync();
         }
     }
 }

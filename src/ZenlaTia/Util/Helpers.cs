@@ -28,13 +28,3 @@ namespace ZenlaTia.Logging.MethodLogging
     {
     }
 }
-
-namespace ZenlaTia.Job
-{
-    /// <summary>
-    /// 任务配置（配置节 Job）
-    /// </summary>
-    public class JobOptions
-    {
-    }
-}
